@@ -146,10 +146,10 @@ namespace BRASANEX
                                 }
                             }
                         }
-                        // The _maxTime == 0 test lets the first file take the pick. A file that
-                        // scored 0, because it failed the mask or the name patterns, never keeps
-                        // the pick once another file follows it in the listing.
-                        if (_Time < _maxTime || _maxTime == 0)
+                        // The _maxTime == 0 test lets the first dated file take the pick. A file
+                        // that scored 0, because it failed the mask or the name patterns, is never
+                        // picked.
+                        if (_Time > 0 && (_Time < _maxTime || _maxTime == 0))
                         {
                             _maxTime = _Time;
                             _file = file;
@@ -197,7 +197,7 @@ namespace BRASANEX
                             _Time = Utils.DateTimeToTimestamp(_dateTime);
                         }
 
-                        if (_Time < _maxTime || _maxTime == 0)
+                        if (_Time > 0 && (_Time < _maxTime || _maxTime == 0))
                         {
                             _maxTime = _Time;
                             // The trailing separator is kept so that the recursive call receives a
