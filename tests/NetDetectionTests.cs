@@ -1,0 +1,48 @@
+using System;
+using System.Runtime.InteropServices;
+using NetDetection;
+using Xunit;
+
+namespace Tests
+{
+    public class NetDetectionTests
+    {
+        [Fact]
+        public void SetStrEndsTheTextWithAZeroByte()
+        {
+            IntPtr buffer = Marshal.AllocHGlobal(64);
+            try
+            {
+                MQLString text = new MQLString(buffer);
+                text.SetStr("4.8");
+
+                Assert.Equal("4.8", text.GetString());
+                Assert.Equal(0, Marshal.ReadByte(buffer, 6));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+
+        [Fact]
+        public void GetNETVersionOverwritesTheBuffer()
+        {
+            IntPtr buffer = Marshal.AllocHGlobal(256);
+            try
+            {
+                MQLString text = new MQLString(buffer);
+                text.SetStr(new string('x', 100));
+
+                Export.GetNETVersion(buffer);
+
+                // Mono has no RegistryKey.OpenRemoteBaseKey, so off Windows the catch answers.
+                Assert.Equal("Detection Error", text.GetString());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+    }
+}
