@@ -108,10 +108,13 @@ namespace Tests
         [Fact]
         public void FirstAndLastLinesComeFromTheEarliestAndLatestFiles()
         {
+            Write("notes.txt", "not data");
+            Assert.Null(Disk.FirstLine("{Data}", Mask));
+            Assert.Null(Disk.LastLine("{Data}", Mask));
+
             Write(@"2020\05\17.csv", "17a", "17b");
             Write(@"2020\05\16.csv", "16a", "16b");
             Write(@"2020\05\17\1589680000.csv", "tick a", "tick b");
-            Write("notes.txt", "not data");
 
             Assert.Equal("16a", Disk.FirstLine("{Data}", Mask));
             Assert.Equal("tick b", Disk.LastLine("{Data}", Mask));

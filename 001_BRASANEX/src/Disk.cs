@@ -24,13 +24,14 @@ namespace BRASANEX
             try
             {
                 file = Session.FullPath(file);
-                StreamReader reader = new StreamReader(file);
-                string line;
-                while ((line = reader.ReadLine()) != null)
+                using (StreamReader reader = new StreamReader(file))
                 {
-                    lines.Add(line);
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        lines.Add(line);
+                    }
                 }
-                reader.Close();
             }
             catch (System.IO.IOException)
             {
@@ -73,13 +74,14 @@ namespace BRASANEX
             {
                 try
                 {
-                    StreamReader reader = new StreamReader(Files[i]);
-                    string line;
-                    while ((line = reader.ReadLine()) != null)
+                    using (StreamReader reader = new StreamReader(Files[i]))
                     {
-                        AllLines.Add(line);
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            AllLines.Add(line);
+                        }
                     }
-                    reader.Close();
                 }
                 catch(Exception e)
                 {
@@ -155,7 +157,8 @@ namespace BRASANEX
                             _file = file;
                         }
                     }
-                    Files.Add(_file);
+                    if (_file != "")
+                        Files.Add(_file);
                 }
                 else
                 {
@@ -258,15 +261,16 @@ namespace BRASANEX
                             }
                         }
                         // Because the comparison is strict, a file scoring 0 is never picked, and
-                        // on a tie the first file listed wins. If no file scores above 0, an empty
-                        // string is added.
+                        // on a tie the first file listed wins. If no file scores above 0, nothing is
+                        // added.
                         if (_Time > _maxTime)
                         {
                             _maxTime = _Time;
                             _file = file;
                         }
                     }
-                    Files.Add(_file);
+                    if (_file != "")
+                        Files.Add(_file);
                 }
                 else
                 {
@@ -330,14 +334,15 @@ namespace BRASANEX
             if (Files.Count > 0)
             {
                 string file = Files[0];
-                StreamReader reader = new StreamReader(file);
-                string line;
-                while ((line = reader.ReadLine()) != null)
+                using (StreamReader reader = new StreamReader(file))
                 {
-                    ret = line;
-                    break;
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        ret = line;
+                        break;
+                    }
                 }
-                reader.Close();
             }
             return ret;
         }
@@ -354,13 +359,14 @@ namespace BRASANEX
             if (Files.Count > 0)
             {
                 string file = Files[Files.Count - 1];
-                StreamReader reader = new StreamReader(file);
-                string line;
-                while ((line = reader.ReadLine()) != null)
+                using (StreamReader reader = new StreamReader(file))
                 {
-                    ret = line;
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        ret = line;
+                    }
                 }
-                reader.Close();
             }
             return ret;
         }
