@@ -8,16 +8,18 @@ namespace Tests
     public class NetDetectionTests
     {
         [Fact]
-        public void SetStrEndsTheTextWithAZeroByte()
+        public void SetStrEndsTheTextWithAZeroCharacter()
         {
             IntPtr buffer = Marshal.AllocHGlobal(64);
             try
             {
+                for (int i = 0; i < 64; i++)
+                    Marshal.WriteByte(buffer, i, 0xFF);
                 MQLString text = new MQLString(buffer);
                 text.SetStr("4.8");
 
                 Assert.Equal("4.8", text.GetString());
-                Assert.Equal(0, Marshal.ReadByte(buffer, 6));
+                Assert.Equal(0, Marshal.ReadInt16(buffer, 6));
             }
             finally
             {

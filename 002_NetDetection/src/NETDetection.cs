@@ -57,33 +57,31 @@ namespace NetDetection
                 detectionKeys.Add(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.0\Setup");
                 detectionKeys.Add(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v2.0.50727");
                 detectionKeys.Add(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v1.1.4322");
-                detectionKeys.Add(@"SOFTWARE\Microsoft\Active Setup\Installed Components\{78705f0d-e8db-4b2d-8193-982bdda15ecd}\Version");
-                detectionKeys.Add(@"SOFTWARE\Microsoft\Active Setup\Installed Components\{FDC11A6F-17D1-48f9-9EA3-9051954BAA24}\Version");
+                detectionKeys.Add(@"SOFTWARE\Microsoft\Active Setup\Installed Components\{78705f0d-e8db-4b2d-8193-982bdda15ecd}");
+                detectionKeys.Add(@"SOFTWARE\Microsoft\Active Setup\Installed Components\{FDC11A6F-17D1-48f9-9EA3-9051954BAA24}");
                 string version = string.Empty;
-                // The value name "3705" is looked up under the v1.0 policy key first. If it is
-                // found, the list below is never read.
-                var sucess = GetRegistryValue(RegistryHive.LocalMachine, @"Software\Microsoft\.NETFramework\Policy\v1.0", "3705", RegistryValueKind.String, out version);
+                var sucess = false;
+                foreach (string key in detectionKeys)
+                {
+                    Console.WriteLine("Reading " + key);
+                    version = string.Empty;
+                    sucess = GetRegistryValue(RegistryHive.LocalMachine, key, "Version", RegistryValueKind.String, out version);
+                    Console.WriteLine("{0} {1}", sucess, version);
+                    if (sucess)
+                    {
+                        pReturnString.SetStr(version);
+                        return;
+                    }
+                }
+                // The value name "3705" under the v1.0 policy key is looked up last, so it is read
+                // only when no key of the list above holds a version.
+                sucess = GetRegistryValue(RegistryHive.LocalMachine, @"Software\Microsoft\.NETFramework\Policy\v1.0", "3705", RegistryValueKind.String, out version);
                 if (sucess)
                 {
                     pReturnString.SetStr(version);
                     return;
                 }
-                else
-                {
-                    foreach (string key in detectionKeys)
-                    {
-                        Console.WriteLine("Reading " + key);
-                        version = string.Empty;
-                        sucess = GetRegistryValue(RegistryHive.LocalMachine, key, "Version", RegistryValueKind.String, out version);
-                        Console.WriteLine("{0} {1}", sucess, version);
-                        if (sucess)
-                        {
-                            pReturnString.SetStr(version);
-                            return;
-                        }
-                    }
-                    pReturnString.SetStr("Not Found");
-                }
+                pReturnString.SetStr("Not Found");
             }
             catch (Exception)
             {
@@ -111,9 +109,9 @@ namespace NetDetection
             var len = 0;
             while (true)
             {
-                // Only the first byte of each two-byte character is checked for zero, so the scan
-                // moves forward one whole character at a time.
-                if (Marshal.ReadByte(_intPtr, len) == 0)
+                // Each two-byte character is checked for zero as a whole, so the scan moves
+                // forward one character at a time.
+                if (Marshal.ReadInt16(_intPtr, len) == 0)
                 {
                     length = len;
                     break;
@@ -134,10 +132,10 @@ namespace NetDetection
             var strByte = Encoding.Unicode.GetBytes(value);
             for (var i = 0; i < strByte.Length; i++)
                 Marshal.WriteByte(_intPtr, i, strByte[i]);
-            // A single zero byte is written right after the text, so "abc" takes bytes 0 to 5 and
-            // the zero lands at offset 6. The caller's buffer must hold at least twice the text
-            // length plus one byte.
-            Marshal.WriteByte(_intPtr, strByte.Length, 0);
+            // A two-byte zero character is written right after the text, so "abc" takes bytes 0
+            // to 5 and the zero lands at offsets 6 and 7. The caller's buffer must hold at least
+            // twice the text length plus two bytes.
+            Marshal.WriteInt16(_intPtr, strByte.Length, 0);
         }
     }
 }
