@@ -33,7 +33,7 @@ namespace BRASANEX
                     }
                 }
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
             }
             return lines.ToArray();
@@ -67,7 +67,7 @@ namespace BRASANEX
             List<string> Files = new List<string>();
             List<int> Times = new List<int>();
 
-            BRASANEX.Disk.ReadFiles(path, Files, Times, mask, t1, t2);
+            ReadFiles(path, Files, Times, mask, t1, t2);
 
             List<string> AllLines = new List<string>();
             for (int i = 0; i < Files.Count; i++)
@@ -94,8 +94,7 @@ namespace BRASANEX
                 }
             }
 
-            String[] Lines = AllLines.ToArray();
-            return Lines;
+            return AllLines.ToArray();
         }
 
         /// <summary>
@@ -113,7 +112,7 @@ namespace BRASANEX
                 string[] _Files = Directory.GetFiles(path);
                 if (_Files.Length > 0)
                 {
-                    int _maxTime = 0;
+                    int _minTime = 0;
                     string _file = "";
 
                     foreach (string file in _Files)
@@ -148,12 +147,12 @@ namespace BRASANEX
                                 }
                             }
                         }
-                        // The _maxTime == 0 test lets the first dated file take the pick. A file
+                        // The _minTime == 0 test lets the first dated file take the pick. A file
                         // that scored 0, because it failed the mask or the name patterns, is never
                         // picked.
-                        if (_Time > 0 && (_Time < _maxTime || _maxTime == 0))
+                        if (_Time > 0 && (_Time < _minTime || _minTime == 0))
                         {
-                            _maxTime = _Time;
+                            _minTime = _Time;
                             _file = file;
                         }
                     }
@@ -162,14 +161,14 @@ namespace BRASANEX
                 }
                 else
                 {
-                    int _maxTime = 0;
+                    int _minTime = 0;
                     string _dir = "";
                     foreach (string dir in Directory.GetDirectories(path)) {
                         // Removing originalPath means the date patterns only see the part below
                         // the root, so digits in the root path cannot match.
-                        string _my_dir = dir.Replace(originalPath, "");
+                        string _relativeDir = dir.Replace(originalPath, "");
                         int _Time = 0;
-                        MatchCollection m1 = new Regex(@"(\d{4})$").Matches(_my_dir);
+                        MatchCollection m1 = new Regex(@"(\d{4})$").Matches(_relativeDir);
                         if (m1.Count > 0)
                         {
                             int year = int.Parse(m1[0].Groups[1].Value);
@@ -180,7 +179,7 @@ namespace BRASANEX
                         // The patterns are tested from broadest to narrowest, so a day folder
                         // (yyyy\mm\dd) ends up with the day's time. For example, 2020\05 gives 1
                         // May 2020 UTC.
-                        m1 = new Regex(@"(\d{4})\\(\d{2})$").Matches(_my_dir);
+                        m1 = new Regex(@"(\d{4})\\(\d{2})$").Matches(_relativeDir);
                         if (m1.Count > 0)
                         {
                             int year = int.Parse(m1[0].Groups[1].Value);
@@ -189,7 +188,7 @@ namespace BRASANEX
                             DateTime _dateTime = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
                             _Time = Utils.DateTimeToTimestamp(_dateTime);
                         }
-                        m1 = new Regex(@"(\d{4})\\(\d{2})\\(\d{2})$").Matches(_my_dir);
+                        m1 = new Regex(@"(\d{4})\\(\d{2})\\(\d{2})$").Matches(_relativeDir);
                         if (m1.Count > 0)
                         {
                             int year = int.Parse(m1[0].Groups[1].Value);
@@ -200,16 +199,16 @@ namespace BRASANEX
                             _Time = Utils.DateTimeToTimestamp(_dateTime);
                         }
 
-                        if (_Time > 0 && (_Time < _maxTime || _maxTime == 0))
+                        if (_Time > 0 && (_Time < _minTime || _minTime == 0))
                         {
-                            _maxTime = _Time;
+                            _minTime = _Time;
                             // The trailing separator is kept so that the recursive call receives a
                             // folder path.
                             _dir = dir + "\\";
                         }
                             
                     }
-                    BRASANEX.Disk.FirstFile(originalPath, _dir, Files, mask);
+                    FirstFile(originalPath, _dir, Files, mask);
                 }
             }
             catch (Exception)
@@ -278,9 +277,9 @@ namespace BRASANEX
                     string _dir = "";
                     foreach (string dir in Directory.GetDirectories(path))
                     {
-                        string _my_dir = dir.Replace(originalPath, "");
+                        string _relativeDir = dir.Replace(originalPath, "");
                         int _Time = 0;
-                        MatchCollection m1 = new Regex(@"(\d{4})$").Matches(_my_dir);
+                        MatchCollection m1 = new Regex(@"(\d{4})$").Matches(_relativeDir);
                         if (m1.Count > 0)
                         {
                             int year = int.Parse(m1[0].Groups[1].Value);
@@ -288,7 +287,7 @@ namespace BRASANEX
                             DateTime _dateTime = new DateTime(year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                             _Time = Utils.DateTimeToTimestamp(_dateTime);
                         }
-                        m1 = new Regex(@"(\d{4})\\(\d{2})$").Matches(_my_dir);
+                        m1 = new Regex(@"(\d{4})\\(\d{2})$").Matches(_relativeDir);
                         if (m1.Count > 0)
                         {
                             int year = int.Parse(m1[0].Groups[1].Value);
@@ -297,7 +296,7 @@ namespace BRASANEX
                             DateTime _dateTime = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
                             _Time = Utils.DateTimeToTimestamp(_dateTime);
                         }
-                        m1 = new Regex(@"(\d{4})\\(\d{2})\\(\d{2})$").Matches(_my_dir);
+                        m1 = new Regex(@"(\d{4})\\(\d{2})\\(\d{2})$").Matches(_relativeDir);
                         if (m1.Count > 0)
                         {
                             int year = int.Parse(m1[0].Groups[1].Value);
@@ -315,7 +314,7 @@ namespace BRASANEX
                         }
 
                     }
-                    BRASANEX.Disk.LastFile(originalPath, _dir, Files, mask);
+                    LastFile(originalPath, _dir, Files, mask);
                 }
             }
             catch (Exception)
@@ -330,7 +329,7 @@ namespace BRASANEX
         {
             string ret = null;
             List<string> Files = new List<string>();
-            BRASANEX.Disk.FirstFile(path, path, Files, mask);
+            FirstFile(path, path, Files, mask);
             if (Files.Count > 0)
             {
                 string file = Files[0];
@@ -355,7 +354,7 @@ namespace BRASANEX
         {
             string ret = null;
             List<string> Files = new List<string>();
-            BRASANEX.Disk.LastFile(path, path, Files, mask);
+            LastFile(path, path, Files, mask);
             if (Files.Count > 0)
             {
                 string file = Files[Files.Count - 1];
@@ -385,7 +384,7 @@ namespace BRASANEX
             List<string> Files = new List<string>();
             List<int> Times = new List<int>();
 
-            BRASANEX.Disk.ReadFiles(path, Files, Times, mask, -1, -1);
+            ReadFiles(path, Files, Times, mask, -1, -1);
 
             int difference = -1;
             for (int j = 0; j < Times.Count; j++)
@@ -483,7 +482,7 @@ namespace BRASANEX
             try
             {
                 DirectoryInfo dir = new DirectoryInfo(Session.FullPath(API.AllAPIPath()));
-                foreach (System.IO.DirectoryInfo subDir in dir.GetDirectories())
+                foreach (DirectoryInfo subDir in dir.GetDirectories())
                 {
                     subDir.Delete(true);
                 }
@@ -533,8 +532,7 @@ namespace BRASANEX
             {
                 Dictionary<string, int> offsets = ReadTimeOffsets();
                 offsets[server] = offset;
-                string[] offsetsFileLines = new string[] { };
-                Array.Resize<string>(ref offsetsFileLines, offsets.Count);
+                string[] offsetsFileLines = new string[offsets.Count];
                 int j = 0;
                 foreach (KeyValuePair<string, int> entry in offsets)
                 {
