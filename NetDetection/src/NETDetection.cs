@@ -60,14 +60,13 @@ namespace NetDetection
                 detectionKeys.Add(@"SOFTWARE\Microsoft\Active Setup\Installed Components\{78705f0d-e8db-4b2d-8193-982bdda15ecd}");
                 detectionKeys.Add(@"SOFTWARE\Microsoft\Active Setup\Installed Components\{FDC11A6F-17D1-48f9-9EA3-9051954BAA24}");
                 string version = string.Empty;
-                var sucess = false;
+                var success = false;
                 foreach (string key in detectionKeys)
                 {
                     Console.WriteLine("Reading " + key);
-                    version = string.Empty;
-                    sucess = GetRegistryValue(RegistryHive.LocalMachine, key, "Version", RegistryValueKind.String, out version);
-                    Console.WriteLine("{0} {1}", sucess, version);
-                    if (sucess)
+                    success = GetRegistryValue(RegistryHive.LocalMachine, key, "Version", RegistryValueKind.String, out version);
+                    Console.WriteLine("{0} {1}", success, version);
+                    if (success)
                     {
                         pReturnString.SetStr(version);
                         return;
@@ -75,8 +74,8 @@ namespace NetDetection
                 }
                 // The value name "3705" under the v1.0 policy key is looked up last, so it is read
                 // only when no key of the list above holds a version.
-                sucess = GetRegistryValue(RegistryHive.LocalMachine, @"Software\Microsoft\.NETFramework\Policy\v1.0", "3705", RegistryValueKind.String, out version);
-                if (sucess)
+                success = GetRegistryValue(RegistryHive.LocalMachine, @"Software\Microsoft\.NETFramework\Policy\v1.0", "3705", RegistryValueKind.String, out version);
+                if (success)
                 {
                     pReturnString.SetStr(version);
                     return;
